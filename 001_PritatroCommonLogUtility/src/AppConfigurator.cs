@@ -276,10 +276,10 @@ namespace Pritatro.Common.LogUtility
             // Equivalent to LogManager.Configuration = new XmlLoggingConfiguration(
             // LogManager.Configuration.FilePath, false);
             // Refresh Cache Definition with nlog.config on file changes.
-            LogManager.Configuration.Reload();
+            global::NLog.LogManager.Configuration.Reload();
 
             // Refresh Cache Instance. This is necessary for dynamically changing nlog.config file.
-            LogManager.ReconfigExistingLoggers();
+            global::NLog.LogManager.ReconfigExistingLoggers();
 
             // This collects the names of every target switched off by the three flags below, so
             // each matching rule is visited once, after all flags have been checked.
@@ -321,7 +321,7 @@ namespace Pritatro.Common.LogUtility
             // A rule is switched off as a whole when any one of its targets is in the list. Other
             // targets on the same rule are silenced too.
             IEnumerable<LoggingRule> toDisable =
-                LogManager.Configuration.LoggingRules
+                global::NLog.LogManager.Configuration.LoggingRules
                 .Where(r => r.Targets.Any(t => disabledTargetNames.Contains(t.Name)));
 
             // Where() runs lazily here, and the loop changes only levels, not rules or targets, so
@@ -340,7 +340,7 @@ namespace Pritatro.Common.LogUtility
             // Refresh Cache Instance, in case .EnableLoggingForLevel is called but not reconfigured.
             // LogManager.ReloadConfiguration() only reloads configuration file.
             // So LogManager.ReconfigExistingLoggers() is to be called manually.
-            LogManager.ReconfigExistingLoggers();
+            global::NLog.LogManager.ReconfigExistingLoggers();
         }
 
         /// <summary>
@@ -360,7 +360,7 @@ namespace Pritatro.Common.LogUtility
 
             // With ordinal matching, "File" matches only text that starts with that exact casing,
             // so "file..." does not match.
-            IEnumerable<Target> targetsToDisable = LogManager.Configuration
+            IEnumerable<Target> targetsToDisable = global::NLog.LogManager.Configuration
                                 .ConfiguredNamedTargets
                                 .Where(t => t.ToString().StartsWith(targetTypeToDisable, StringComparison.Ordinal));
 

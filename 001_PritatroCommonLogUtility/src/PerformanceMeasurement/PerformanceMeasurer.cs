@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using Pritatro.Common.Utility;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
@@ -145,7 +144,7 @@ namespace Pritatro.Common.LogUtility.PerformanceMeasurement
         {
             var str = $"{OperationInfo.StampName} {operationDetails}";
             System.Diagnostics.Trace.WriteLine(str);
-            var logger = LogManager.GetLogger(_loggerName);
+            var logger = NLog.LogManager.GetLogger(_loggerName);
             logger.Info(str);
         }
 
@@ -200,7 +199,7 @@ namespace Pritatro.Common.LogUtility.PerformanceMeasurement
                 OperationDuration = result.PerformanceState?.OverallState?.CycleTime; // set duration
                 if (CanLogPerformance)
                 {
-                    var perfLogger = LogManager.GetLogger(_loggerName + ".Performance");
+                    var perfLogger = NLog.LogManager.GetLogger(_loggerName + ".Performance");
                     perfLogger.Info("{Performance Results}", result);
                 }
 
@@ -220,13 +219,13 @@ namespace Pritatro.Common.LogUtility.PerformanceMeasurement
                     AddPropertiesToLog(logMessage, logObj.OverallPerformanceDetails);
                     // log parameters
                     AddPropertiesToLog(logMessage, logObj.Parameters);
-                    var logger = LogManager.GetLogger(_loggerName + ".ElasticSearch");
+                    var logger = NLog.LogManager.GetLogger(_loggerName + ".ElasticSearch");
                     logger.Log(logMessage);
                 }
             }
             catch (Exception exp)
             {
-                LogManager.GetLogger(_loggerName).Error(exp);
+                NLog.LogManager.GetLogger(_loggerName).Error(exp);
             }
         }
 
