@@ -112,13 +112,9 @@ namespace Pritatro.Common.LogUtility.PerformanceMeasurement
                 }
 
                 // Watch.Stop returns false when the watch was already paused. A paused measurer
-                // therefore never finishes or logs until it is resumed.
-                _stopped = Watch.Stop();
-            }
-
-            if (!_stopped)
-            {
-                return;
+                // finishes all the same.
+                Watch.Stop();
+                _stopped = true;
             }
 
             foreach (var subMeasurer in _subMeasurers)
