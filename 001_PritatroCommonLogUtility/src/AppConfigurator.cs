@@ -276,7 +276,7 @@ namespace Pritatro.Common.LogUtility
             // Equivalent to LogManager.Configuration = new XmlLoggingConfiguration(
             // LogManager.Configuration.FilePath, false);
             // Refresh Cache Definition with nlog.config on file changes.
-            global::NLog.LogManager.Configuration.Reload();
+            global::NLog.LogManager.Configuration = global::NLog.LogManager.Configuration.Reload();
 
             // Refresh Cache Instance. This is necessary for dynamically changing nlog.config file.
             global::NLog.LogManager.ReconfigExistingLoggers();
