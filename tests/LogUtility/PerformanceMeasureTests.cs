@@ -74,12 +74,15 @@ namespace Pritatro.Common.Tests.LogUtility
             IPerformanceMeasurer measurer = PerformanceMeasure.StartNew(operation);
             IPerformanceMeasurer step = measurer.StartSubMeasurer("Flash");
             measurer.Pause();
+            measurer.Resume();
+            measurer.Pause();
 
             measurer.Stop();
 
             Assert.False(PerformanceMeasure.TryGet(operation, out _));
             Assert.NotNull(measurer.OperationDuration);
             Assert.Contains("Tests|Write Pauses", Isolated.Memory("steps"));
+            Assert.Contains("Tests|Flash Resumes", Isolated.Memory("steps"));
             Assert.Contains("Tests|Flash Stops", Isolated.Memory("steps"));
             Assert.Contains("Tests|Write Stops", Isolated.Memory("steps"));
             Assert.Contains("\"Command\":\"Write\"", Isolated.Memory("results"));
