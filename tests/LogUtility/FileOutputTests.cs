@@ -9,11 +9,9 @@ namespace Pritatro.Common.Tests.LogUtility
 {
     public class FileOutputTests
     {
-        private const string FileAppender = "<appender name='file' type='Pritatro.Common.LogUtility.FileAppender'><param name='FileName' value='{0}'/>{1}</appender>";
-
         private static string Appender(string name, string fileName, string parameters = "<param name='MaxSize' value='1'/><param name='MaxBackup' value='3'/>")
         {
-            return string.Format(FileAppender, fileName, parameters).Replace("name='file'", $"name='{name}'");
+            return $"<appender name='{name}' type='Pritatro.Common.LogUtility.FileAppender'><param name='FileName' value='{fileName}'/>{parameters}</appender>";
         }
 
         [Fact]

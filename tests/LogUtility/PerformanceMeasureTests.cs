@@ -37,7 +37,7 @@ namespace Pritatro.Common.Tests.LogUtility
                 .Fail(new InvalidOperationException("lost"));
 
             IPerformanceMeasurer measurer = PerformanceMeasure.StartNew(operation);
-            IPerformanceMeasurer step = measurer.StartSubMeasurer("Decode");
+            measurer.StartSubMeasurer("Decode");
             Thread.Sleep(60);
 
             Assert.True(PerformanceMeasure.TryGet(new OperationInfo(OperationType.Read, "ReadCodeplug"), out var found));
@@ -72,7 +72,7 @@ namespace Pritatro.Common.Tests.LogUtility
             UseMemoryTargets();
             var operation = new OperationInfo(OperationType.Write);
             IPerformanceMeasurer measurer = PerformanceMeasure.StartNew(operation);
-            IPerformanceMeasurer step = measurer.StartSubMeasurer("Flash");
+            measurer.StartSubMeasurer("Flash");
             measurer.Pause();
             measurer.Resume();
             measurer.Pause();
