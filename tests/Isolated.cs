@@ -94,13 +94,11 @@ namespace Pritatro.Common.Tests
         }
 
         /// <summary>
-        /// The entry that creates the dated folder is lost where there is no entry assembly (as in a
-        /// test domain: env.log needs it), and under Mono so is the one that creates the file
-        /// (Windows file ACL). Two entries open the file; what follows is written everywhere.
+        /// Under Mono the entry that creates a new log file is lost (Windows file ACL). One entry
+        /// opens the file; what follows is written everywhere.
         /// </summary>
         public static void OpenLogFile(ILog log)
         {
-            log.Error("open");
             log.Error("open");
         }
 

@@ -114,7 +114,7 @@ namespace Pritatro.Common.LogUtility
             this._watcher = new FileSystemWatcher
             {
                 // Get the config file directory.
-                    Path = Environment.CurrentDirectory,
+                    Path = Path.GetDirectoryName(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile),
 
                 // Need to use filter, otherwise, can't watch numerous XXX.dll.config files.
                 // One dll is referenced by one app.exe.config file.

@@ -179,10 +179,10 @@ namespace Pritatro.Common.LogUtility
                     {
                         // Modify the access rule for the log file
                         var fi = new FileInfo(logFilePath);
-                        // A new file grants Modify to the world SID, so other accounts can also
-                        // append to, rename and delete it, which roll-over and pruning need.
+                        // A new file grants Modify to the account that writes it, and not to every
+                        // account, so other accounts cannot alter or delete its records.
                         var accessControl = fi.GetAccessControl();
-                        var fileSecurityId = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null);
+                        var fileSecurityId = System.Security.Principal.WindowsIdentity.GetCurrent().User;
                         accessControl.AddAccessRule(
                             new System.Security.AccessControl.FileSystemAccessRule(fileSecurityId,
                             System.Security.AccessControl.FileSystemRights.Modify,
@@ -428,8 +428,12 @@ namespace Pritatro.Common.LogUtility
             {
                 // If the query returns no object or fails, the summary records ERROR instead of
                 // throwing.
-                var os = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem").Get().Cast<ManagementObject>().Select(x => x).FirstOrDefault();
-                result = string.Format("{0} {1} [{2}]", os.GetPropertyValue("Caption"), os.GetPropertyValue("Version"), os.GetPropertyValue("OSLanguage"));
+                using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem"))
+                using (var collection = searcher.Get())
+                {
+                    var os = collection.Cast<ManagementObject>().Select(x => x).FirstOrDefault();
+                    result = string.Format("{0} {1} [{2}]", os.GetPropertyValue("Caption"), os.GetPropertyValue("Version"), os.GetPropertyValue("OSLanguage"));
+                }
             }
             catch
             {
@@ -456,7 +460,7 @@ namespace Pritatro.Common.LogUtility
                 sw.WriteLine("UserName: [{0}]", System.Environment.UserName);
                 sw.WriteLine("CLR Version: [{0}]", System.Environment.Version);
                 sw.WriteLine("CurrentDirectory: [{0}]", System.Environment.CurrentDirectory);
-                sw.WriteLine("AssemblyVersion: [{0}]", Assembly.GetEntryAssembly().GetName().Version.ToString());
+                sw.WriteLine("AssemblyVersion: [{0}]", Assembly.GetEntryAssembly()?.GetName().Version.ToString());
             }
         }
         #endregion

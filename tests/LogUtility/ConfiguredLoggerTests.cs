@@ -34,6 +34,8 @@ namespace Pritatro.Common.Tests.LogUtility
             Assert.Contains("warn caption" + Environment.NewLine + "warn body", file);
             Assert.DoesNotContain("debug caption", file);
             Assert.Contains("MachineName: [" + Environment.MachineName + "]", Isolated.ReadDated("env.log"));
+            // a test domain has no entry assembly: the version is left empty, not thrown on
+            Assert.Contains("AssemblyVersion: []", Isolated.ReadDated("env.log"));
         }
 
         [Fact]

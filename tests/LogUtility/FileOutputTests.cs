@@ -80,7 +80,7 @@ namespace Pritatro.Common.Tests.LogUtility
                 "<logger name='App'><appender-ref ref='file'/></logger>");
             ILog log = LogManager.GetLogger("App");
 
-            for (int i = 1; i <= 9; i++)
+            for (int i = 1; i <= 10; i++)
             {
                 log.Error("entry " + i);
             }
@@ -90,7 +90,7 @@ namespace Pritatro.Common.Tests.LogUtility
             Assert.Equal(3, files.Length);
             Assert.DoesNotContain(Path.Combine(folder, "roll.log.1"), files);
             string newest = files.OrderBy(f => int.Parse(Path.GetExtension(f).Substring(1))).Last();
-            Assert.Contains("entry 9", File.ReadAllText(newest));
+            Assert.Contains("entry 10", File.ReadAllText(newest));
         }
     }
 }

@@ -56,38 +56,31 @@ namespace Pritatro.Common.Tests.LogUtility
                 "<target xsi:type='Memory' name='{1}'/></targets>" +
                 "<rules><logger name='*' writeTo='file'/><logger name='*' writeTo='buffer'/><logger name='*' writeTo='{1}'/></rules>";
             string nlogFile = Path.Combine(Isolated.Folder, "nlog-file.log");
-            string workingDirectory = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = Isolated.Folder;
-            try
+            Isolated.UseNLogConfig(string.Format(Targets, nlogFile, "before"));
+            ILog log = UseFileAppenderLogger();
+            log.Error("first entry");
+
+            Assert.Contains("first entry", Isolated.Memory("before"));
+            Assert.Empty(Isolated.Memory("buffered"));
+            Assert.False(File.Exists(nlogFile));
+
+            // a changed *.exe.config beside the domain's config file (not in the working
+            // directory) makes AppConfigurator refresh, which reloads nlog.config and switches
+            // the same target types off again
+            Assert.NotEqual(Isolated.Folder, Environment.CurrentDirectory);
+            File.WriteAllText(Path.Combine(Isolated.Folder, "nlog.config"),
+                File.ReadAllText(Path.Combine(Isolated.Folder, "nlog.config")).Replace("'before'", "'after'"));
+            File.WriteAllText(Path.Combine(Isolated.Folder, "app.exe.config"), "<configuration/>");
+            var watch = Stopwatch.StartNew();
+            while (global::NLog.LogManager.Configuration.FindTargetByName("after") == null && watch.ElapsedMilliseconds < 10000)
             {
-                Isolated.UseNLogConfig(string.Format(Targets, nlogFile, "before"));
-                ILog log = UseFileAppenderLogger();
-                log.Error("first entry");
-
-                Assert.Contains("first entry", Isolated.Memory("before"));
-                Assert.Empty(Isolated.Memory("buffered"));
-                Assert.False(File.Exists(nlogFile));
-
-                // a changed *.exe.config in the working directory makes AppConfigurator refresh,
-                // which reloads nlog.config and switches the same target types off again
-                File.WriteAllText(Path.Combine(Isolated.Folder, "nlog.config"),
-                    File.ReadAllText(Path.Combine(Isolated.Folder, "nlog.config")).Replace("'before'", "'after'"));
-                File.WriteAllText(Path.Combine(Isolated.Folder, "app.exe.config"), "<configuration/>");
-                var watch = Stopwatch.StartNew();
-                while (global::NLog.LogManager.Configuration.FindTargetByName("after") == null && watch.ElapsedMilliseconds < 10000)
-                {
-                    Thread.Sleep(50);
-                }
-
-                log.Error("second entry");
-                Assert.Contains("second entry", Isolated.Memory("after"));
-                Assert.Empty(Isolated.Memory("buffered"));
-                Assert.False(File.Exists(nlogFile));
+                Thread.Sleep(50);
             }
-            finally
-            {
-                Environment.CurrentDirectory = workingDirectory;
-            }
+
+            log.Error("second entry");
+            Assert.Contains("second entry", Isolated.Memory("after"));
+            Assert.Empty(Isolated.Memory("buffered"));
+            Assert.False(File.Exists(nlogFile));
         }
     }
 }

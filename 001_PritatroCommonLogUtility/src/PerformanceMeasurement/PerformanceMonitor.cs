@@ -60,7 +60,7 @@ namespace Pritatro.Common.LogUtility.PerformanceMeasurement
                     var result = new PerformanceSnapshot
                     {
                         SystemMemoryAvailableMb =
-                            (ushort)_performanceCounters.Value[MemoryDetails].NextValue()
+                            (uint)_performanceCounters.Value[MemoryDetails].NextValue()
                     };
 
                     // The cast is unchecked, so a value outside 0 to 255 wraps. Only the readings
@@ -74,6 +74,8 @@ namespace Pritatro.Common.LogUtility.PerformanceMeasurement
 
                     if (setCurrProcess && CurrentProcess != null && CurrentProcess.Responding)
                     {
+                        // The process object caches what it read first; Refresh makes these reads current.
+                        CurrentProcess.Refresh();
                         result.KernelCpuTimeMs = (uint)CurrentProcess.PrivilegedProcessorTime.TotalMilliseconds;
                         result.UserCpuTimeMs = (uint)CurrentProcess.UserProcessorTime.TotalMilliseconds;
                         result.CpuTimeMs = (uint)CurrentProcess.TotalProcessorTime.TotalMilliseconds;

@@ -12,7 +12,7 @@ namespace Pritatro.Common.LogUtility.PerformanceMeasurement
         // System CPU Available Percentage
         public byte? SystemCpuAvailablePercentage { get; set; }
 
-        public ushort SystemMemoryAvailableMb { get; set; }
+        public uint SystemMemoryAvailableMb { get; set; }
 
         // Return system information string
         public string SystemInfo

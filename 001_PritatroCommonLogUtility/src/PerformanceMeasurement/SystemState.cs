@@ -13,7 +13,7 @@ namespace Pritatro.Common.LogUtility.PerformanceMeasurement
             set => this.Add(PerformanceExtensions.LogFormat("CpuAvailablePercentage"), value?.ToString() ?? "NaN" );
         }
 
-        public ushort MemoryAvailableMB
+        public uint MemoryAvailableMB
         {
             set => this.Add(PerformanceExtensions.LogFormat("MemoryAvailableMB"), value.ToString());
         }
