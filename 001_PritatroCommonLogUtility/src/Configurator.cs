@@ -277,19 +277,21 @@ namespace Pritatro.Common.LogUtility
         /// <param name="path">Physical file path</param>
         public static void UpdateLogDirectoryInMemory(string path)
         {
-            // flag the first time that this dir function was called
-            // avoid accessesing file system in consequent changes.
-            DynamiclLogDir = true;
-
-            // The flag is set before the existence check. Even when path does not exist, the XML
-            // directory setting is ignored from then on.
-            if (!Directory.Exists(path))
+            // Under s_padLock, as LoadConfig and GetLogDirectory read and write LogDir there too.
+            lock (s_padLock)
             {
-                return;
+                // flag the first time that this dir function was called
+                // avoid accessesing file system in consequent changes.
+                DynamiclLogDir = true;
+
+                // The flag is set before the existence check. Even when path does not exist, the XML
+                // directory setting is ignored from then on.
+                if (!Directory.Exists(path))
+                {
+                    return;
+                }
+                SetLogDir(path);
             }
-            // This runs outside s_padLock, so it can race with LoadConfig or GetLogDirectory
-            // writing LogDir at the same time.
-            SetLogDir(path);
         }
 
         /// <summary>
@@ -473,9 +475,10 @@ namespace Pritatro.Common.LogUtility
                         continue;
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
                     // Appender registered but not implemented correcty as of now.
+                    LoggerUtil.LogInnerException(e);
                     continue;
                 }
 

@@ -373,11 +373,10 @@ namespace Pritatro.Common.LogUtility
             string stampKey = GenLabelKeyId(labelName);
             TimeSpan newCpuTime = TimeSpan.Zero;
 
-            // ContainsKey is checked before the lock is taken; the lookup inside still throws if
-            // another caller removes the key between the two.
-            if (_cpuStampMap.ContainsKey(stampKey))
+            // ContainsKey is checked under the lock too, as another thread may be changing the map.
+            lock (_cpuStampMap)
             {
-                lock (_cpuStampMap)
+                if (_cpuStampMap.ContainsKey(stampKey))
                 {
                     newCpuTime = Process.GetCurrentProcess().TotalProcessorTime;
                     TimeSpan oldCpuTime = _cpuStampMap[stampKey];
@@ -386,10 +385,10 @@ namespace Pritatro.Common.LogUtility
 
                     return newCpuTime - oldCpuTime;
                 }
-            }
-            else
-            {
-                return TimeSpan.Zero;
+                else
+                {
+                    return TimeSpan.Zero;
+                }
             }
         }
 
@@ -409,19 +408,19 @@ namespace Pritatro.Common.LogUtility
             string stampKey = GenLabelKeyId(labelName);
             TimeSpan newTimeSpan = TimeSpan.Zero;
 
-            if (_sysStampMap.ContainsKey(stampKey))
+            lock (_sysStampMap)
             {
-                // The wall-clock entry is not removed, unlike the CPU entry.
-                lock (_sysStampMap)
+                if (_sysStampMap.ContainsKey(stampKey))
                 {
+                    // The wall-clock entry is not removed, unlike the CPU entry.
                     newTimeSpan = DateTime.Now - _sysStampMap[stampKey];
-                }
 
-                return newTimeSpan;
-            }
-            else
-            {
-                return TimeSpan.Zero;
+                    return newTimeSpan;
+                }
+                else
+                {
+                    return TimeSpan.Zero;
+                }
             }
         }
 

@@ -18,9 +18,8 @@ namespace Pritatro.Common.LogUtility.PerformanceMeasurement
         {
             get
             {
-                // The getter upper-cases but does not trim, unlike AddOrUpdateParameter, so a key
-                // with extra spaces gives empty.
-                category = category.ToUpperInvariant();
+                // The key is trimmed and upper-cased as AddOrUpdateParameter stores it.
+                category = category.Trim().ToUpperInvariant();
                 if (!ParaList.TryGetValue(category, out string value))
                 {
                     return string.Empty;

@@ -67,27 +67,34 @@ namespace Pritatro.Common.LogUtility.PerformanceMeasurement
             SystemStateDetails = result.Watch.SystemState;
             OverallPerformanceDetails = result.Watch.OverallState;
             Parameters = result.OperationInfo.Parameters.ParaList;
-            ProcessID = Process.GetCurrentProcess().Id;
+            using (var process = Process.GetCurrentProcess())
+            {
+                ProcessID = process.Id;
+            }
+
             LocalTimeZone = TimeZone.CurrentTimeZone.StandardName;
             ProcessorCount = Environment.ProcessorCount;
             ComputerName = Environment.MachineName;
             var cultureInfo = CultureInfo.InstalledUICulture;
             Language = cultureInfo.DisplayName;
-            // RegionInfo is built from the installed UI culture name. A neutral culture name
-            // without a region makes this constructor throw, and the caller's catch then drops the
-            // record.
-            CountryCode = new RegionInfo(cultureInfo.Name).TwoLetterISORegionName;
-            // GetEntryAssembly can be null when there is no managed entry point, and then the next
-            // line throws.
+            // RegionInfo needs a specific culture, so a neutral UI culture is made specific first.
+            // The invariant culture has no region and leaves CountryCode empty.
+            var specificCulture = CultureInfo.CreateSpecificCulture(cultureInfo.Name);
+            CountryCode = specificCulture.Name.Length == 0 ? string.Empty : new RegionInfo(specificCulture.Name).TwoLetterISORegionName;
+            // GetEntryAssembly is null when there is no managed entry point, and so is CPSVersion.
             var assembly = Assembly.GetEntryAssembly();
-            CPSVersion = assembly.GetName().Version.ToString();
+            CPSVersion = assembly?.GetName().Version.ToString();
 
             // Takes the first Caption row of the WMI query, or null when the query returns no
             // rows.
-            OSVersion = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem").Get()
-                .Cast<ManagementObject>()
-                .Select(x => x.GetPropertyValue("Caption")).FirstOrDefault()
-                ?.ToString();
+            using (var searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem"))
+            using (var collection = searcher.Get())
+            {
+                OSVersion = collection
+                    .Cast<ManagementObject>()
+                    .Select(x => x.GetPropertyValue("Caption")).FirstOrDefault()
+                    ?.ToString();
+            }
         }
     }
 }

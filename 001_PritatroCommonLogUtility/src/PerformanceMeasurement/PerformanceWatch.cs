@@ -223,9 +223,10 @@ namespace Pritatro.Common.LogUtility.PerformanceMeasurement
                 return new PerformanceDetails();
             }
 
-            // A negative interval, caused by the wall clock moving backward, gives empty details.
+            // A negative interval, caused by the wall clock moving backward, or a zero one, where
+            // start and stop fall in one clock tick, gives empty details.
             var elapsedTime = (long)Math.Round((snapshot2.TimeStamp - snapshot1.TimeStamp).TotalMilliseconds); // in millisecond
-            if (elapsedTime < 0)
+            if (elapsedTime <= 0)
             {
                 return new PerformanceDetails();
             }
