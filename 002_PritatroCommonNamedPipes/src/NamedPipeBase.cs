@@ -92,6 +92,9 @@ namespace Pritatro.Common.NamedPipes
             if (disposing)
             {
                 this.messageReceived = null;
+
+                // A connection or a server closes its pipe as it disconnects.
+                this.Disconnect();
             }
         }
 

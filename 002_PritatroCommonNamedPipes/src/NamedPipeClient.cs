@@ -140,6 +140,19 @@ namespace Pritatro.Common.NamedPipes
         }
 
         /// <summary>
+        /// Dispose resources held by this object, closing the pipe
+        /// </summary>
+        /// <param name="disposing"></param>
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+            if (disposing)
+            {
+                this.DropConnection();
+            }
+        }
+
+        /// <summary>
         /// Async callback function
         /// </summary>
         /// <param name="result"></param>

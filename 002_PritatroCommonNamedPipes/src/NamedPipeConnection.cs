@@ -13,7 +13,8 @@ namespace Pritatro.Common.NamedPipes
         private readonly object resourceLock;
 
         /// <summary>
-        /// Constructor to allocate private resources
+        /// Constructor to allocate private resources. Reading starts with ReadFromStream, once
+        /// MessageReceived has its handler.
         /// </summary>
         /// <param name="pipeStream">Stream</param>
         /// <param name="pipeName">Pipename</param>
@@ -21,7 +22,6 @@ namespace Pritatro.Common.NamedPipes
         {
             this.resourceLock = new object();
             this.stream = pipeStream;
-            this.ReadFromStream(pipeStream);
         }
 
         /// <summary>
@@ -119,8 +119,14 @@ namespace Pritatro.Common.NamedPipes
         {
             lock (this.resourceLock)
             {
-                stream.EndWrite(result);
-                stream.Flush();
+                try
+                {
+                    stream.EndWrite(result);
+                    stream.Flush();
+                }
+                catch
+                {
+                }
             }
         }
 

@@ -39,7 +39,7 @@ namespace Pritatro.Common.NamedPipes
                 {
                     // Security tuning to allow limited permissions to built-in users and full permission to the network service.
                     var ps = new PipeSecurity();
-                    ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.CreateNewInstance | PipeAccessRights.ReadPermissions, AccessControlType.Allow));
+                    ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadPermissions, AccessControlType.Allow));
                     ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
 
                     this.stream = new NamedPipeServerStream(this.PipeName, PipeDirection.InOut, 4, PipeTransmissionMode.Message, PipeOptions.Asynchronous, 2, 2, ps);
@@ -68,7 +68,7 @@ namespace Pritatro.Common.NamedPipes
         /// <param name="message">Message</param>
         public override void SendMessage(byte[] message)
         {
-            this.item.SendMessage(message);
+            this.item?.SendMessage(message);
         }
 
         /// <summary>
@@ -76,7 +76,7 @@ namespace Pritatro.Common.NamedPipes
         /// </summary>
         public void BeginReadMessage()
         {
-            this.item.ReadFromStream();
+            this.item?.ReadFromStream();
         }
 
         #endregion
@@ -96,6 +96,7 @@ namespace Pritatro.Common.NamedPipes
             {
                 this.item = new NamedPipeConnection(pipeStream, this.PipeName);
                 this.item.MessageReceived += new MessageEventHandler(MessageReceivedHandler);
+                this.item.ReadFromStream();
                 this.LogEvent("Client connected to server.");
             }
         }

@@ -16,15 +16,24 @@ namespace Pritatro.Common.Tests.NamedPipes
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
 
-        [Fact]
-        public void ClientAndConnectionExchangeMessagesUntilTheyDisconnect()
+        private static NamedPipeConnection Connect(out NamedPipeClient client)
         {
             string pipeName = "PritatroTests" + Guid.NewGuid().ToString("N");
             var serverStream = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             var accepted = serverStream.WaitForConnectionAsync();
-            var client = new NamedPipeClient(pipeName);
+            client = new NamedPipeClient(pipeName);
             Assert.True(accepted.Wait(Wait));
-            var connection = new NamedPipeConnection(serverStream, pipeName);
+            return new NamedPipeConnection(serverStream, pipeName);
+        }
+
+        [Fact]
+        public void ClientAndConnectionExchangeMessagesUntilTheyDisconnect()
+        {
+            // the client writes at once: the message waits until the connection has its handler
+            // and starts reading, as the server does
+            NamedPipeConnection connection = Connect(out NamedPipeClient client);
+            client.SendMessage(Encoding.UTF8.GetBytes("hello"));
+            Thread.Sleep(200);
 
             byte[] atConnection = null;
             var connectionReceived = new ManualResetEventSlim();
@@ -35,7 +44,7 @@ namespace Pritatro.Common.Tests.NamedPipes
 
             Assert.True(client.IsConnected);
             Assert.True(connection.IsConnected);
-            client.SendMessage(Encoding.UTF8.GetBytes("hello"));
+            connection.ReadFromStream();
             Assert.True(connectionReceived.Wait(Wait));
             Assert.Equal("hello", Encoding.UTF8.GetString(atConnection));
 
@@ -58,6 +67,30 @@ namespace Pritatro.Common.Tests.NamedPipes
             client.DropConnection();
             Assert.False(connection.IsConnected);
             Assert.False(client.IsConnected);
+        }
+
+        [Fact]
+        public void DisposeClosesThePipeWhileAWriteIsPending()
+        {
+            NamedPipeConnection disposed = Connect(out NamedPipeClient peer);
+            disposed.Dispose();
+            Assert.False(disposed.IsConnected);
+            peer.Dispose();
+
+            // more than the pipe holds: the write is still pending when the client goes, and
+            // fails without ending the process
+            NamedPipeConnection connection = Connect(out NamedPipeClient client);
+            connection.SendMessage(new byte[4 << 20]);
+            client.Dispose();
+            Assert.False(client.IsConnected);
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (connection.IsConnected && watch.Elapsed < Wait)
+            {
+                Thread.Sleep(50);
+            }
+
+            Assert.False(connection.IsConnected);
+            connection.Dispose();
         }
     }
 }
