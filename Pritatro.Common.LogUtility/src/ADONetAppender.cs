@@ -14,16 +14,16 @@ namespace Pritatro.Common.LogUtility
         {
             // The handler is attached in the constructor, so DoAppend always finds a subscriber.
             // Every append on this type throws NotImplementedException to the caller of DoAppend.
-            this.LoggingEvent += this.AccessAppender_LoggingEvent;
+            this.LoggingEvent += this.ADONetAppender_LoggingEvent;
         }
 
         /// <summary>
-        /// Accesses the appender_ logging event.
+        /// Handles the LoggingEvent event of the ADONetAppender.
         /// </summary>
         /// <param name="sender">The sender.</param>
         /// <param name="e">The <see cref="LoggingEventArgs"/> instance containing the event data.</param>
         /// <exception cref="System.NotImplementedException">The method or operation is not implemented.</exception>
-        private void AccessAppender_LoggingEvent(object sender, LoggingEventArgs e)
+        private void ADONetAppender_LoggingEvent(object sender, LoggingEventArgs e)
         {
             // This exception is raised inside DoAppend and reaches whoever logged through this
             // appender.

@@ -104,7 +104,7 @@ namespace Pritatro.Common.LogUtility
         /// <summary>
         /// Whether the log directory was set at runtime rather than from the config file.
         /// </summary>
-        private static bool DynamiclLogDir = false;
+        private static bool DynamicLogDir = false;
 
         /// <summary>
         /// Locking object for critical sections
@@ -203,7 +203,7 @@ namespace Pritatro.Common.LogUtility
             {
                 // A directory set through UpdateLogDirectoryInMemory is kept as it is. Only when
                 // none was set does the XML configuration get a chance to supply one.
-                if (!DynamiclLogDir) // if directory wasnt set in runtime rather from xml then do this
+                if (!DynamicLogDir) // if directory wasnt set in runtime rather from xml then do this
                 {
                     try
                     {
@@ -282,7 +282,7 @@ namespace Pritatro.Common.LogUtility
             {
                 // flag the first time that this dir function was called
                 // avoid accessesing file system in consequent changes.
-                DynamiclLogDir = true;
+                DynamicLogDir = true;
 
                 // The flag is set before the existence check. Even when path does not exist, the XML
                 // directory setting is ignored from then on.
@@ -390,7 +390,7 @@ namespace Pritatro.Common.LogUtility
                 XmlNode logdirNode = Doc.SelectSingleNode(XPath_Log_Dir);
                 // Appenders are built before the directory is set, so any appender that reads
                 // LogDir while its parameters are applied sees the earlier value.
-                if (logdirNode != null && !DynamiclLogDir)
+                if (logdirNode != null && !DynamicLogDir)
                 {
                     SetLogDir(logdirNode.InnerText);
                 }
@@ -675,13 +675,13 @@ namespace Pritatro.Common.LogUtility
             get
             {
                 //Get Assembly
-                Assembly s_binDirAssembly = Assembly.GetExecutingAssembly();
+                Assembly binDirAssembly = Assembly.GetExecutingAssembly();
 
                 // GetExecutingAssembly never returns null in practice, so this always returns the
                 // folder holding this assembly.
-                if (s_binDirAssembly != null) // not the entry assembly, we need executing assembly
+                if (binDirAssembly != null) // not the entry assembly, we need executing assembly
                 {
-                    return Path.GetDirectoryName(s_binDirAssembly.Location);
+                    return Path.GetDirectoryName(binDirAssembly.Location);
                 }
 
                 // StartInfo describes how the process was started, so for the current process this

@@ -18,8 +18,8 @@ namespace Pritatro.Common.LogUtility
             fileName = fileName.Replace(":", "_");
             // The "Global\" prefix makes the mutex visible across sessions, not only to the
             // caller's session.
-            string tempFileName = string.Format(CultureInfo.InvariantCulture, @"Global\{0}", fileName);
-            mtx = new System.Threading.Mutex(false, tempFileName);
+            string mutexName = string.Format(CultureInfo.InvariantCulture, @"Global\{0}", fileName);
+            mtx = new System.Threading.Mutex(false, mutexName);
             // This blocks with no timeout until the mutex is free, so every construction must be
             // paired with Dispose on the same thread.
             mtx.WaitOne();

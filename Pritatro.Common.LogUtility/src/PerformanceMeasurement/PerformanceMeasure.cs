@@ -36,7 +36,7 @@ namespace Pritatro.Common.LogUtility.PerformanceMeasurement
         /// Any running measurer for the same operation is stopped before a new one is created. The
         /// lock keeps that stop and the creation as one step.
         /// </summary>
-        private static T StartNewMeasurer<T>(OperationInfo operation, string callerName, Assembly callingAssebmly,
+        private static T StartNewMeasurer<T>(OperationInfo operation, string callerName, Assembly callingAssembly,
             Func<string, OperationInfo, T, T> creator)
             where T : class, IPerformanceMeasurer
         {
@@ -58,7 +58,7 @@ namespace Pritatro.Common.LogUtility.PerformanceMeasurement
                 // assembly names, then the caller, skipping empty parts. For example, "App.Host",
                 // "Lib.Core" and "Save" give "Host.Core.Save".
                 loggerName = string.Join(".",
-                    new[] { Assembly.GetEntryAssembly()?.GetName().Name.Split('.').Last(), callingAssebmly.GetName().Name.Split('.').Last(), callerName }
+                    new[] { Assembly.GetEntryAssembly()?.GetName().Name.Split('.').Last(), callingAssembly.GetName().Name.Split('.').Last(), callerName }
                         .Where(s => !string.IsNullOrEmpty(s)));
 
                 measurer = creator(loggerName, operation, null);
