@@ -14,7 +14,7 @@ namespace Pritatro.Common.NamedPipes
         private int eventIndex = 0;
         private readonly object resourceLock;
         private NamedPipeServerStream stream;
-        private NamedPipeConnection item;
+        private NamedPipeConnection connection;
         private string eventSrc;
 
         /// <summary>
@@ -68,7 +68,7 @@ namespace Pritatro.Common.NamedPipes
         /// <param name="message">Message</param>
         public override void SendMessage(byte[] message)
         {
-            this.item?.SendMessage(message);
+            this.connection?.SendMessage(message);
         }
 
         /// <summary>
@@ -76,7 +76,7 @@ namespace Pritatro.Common.NamedPipes
         /// </summary>
         public void BeginReadMessage()
         {
-            this.item?.ReadFromStream();
+            this.connection?.ReadFromStream();
         }
 
         #endregion
@@ -94,9 +94,9 @@ namespace Pritatro.Common.NamedPipes
 
             if (pipeStream.IsConnected)
             {
-                this.item = new NamedPipeConnection(pipeStream, this.PipeName);
-                this.item.MessageReceived += new MessageEventHandler(MessageReceivedHandler);
-                this.item.ReadFromStream();
+                this.connection = new NamedPipeConnection(pipeStream, this.PipeName);
+                this.connection.MessageReceived += new MessageEventHandler(MessageReceivedHandler);
+                this.connection.ReadFromStream();
                 this.LogEvent("Client connected to server.");
             }
         }
@@ -144,9 +144,9 @@ namespace Pritatro.Common.NamedPipes
         /// </summary>
         public void DisposeEx()
         {
-            if (this.item != null)
+            if (this.connection != null)
             {
-                item.Disconnect();
+                connection.Disconnect();
             }
         }
         #endregion
