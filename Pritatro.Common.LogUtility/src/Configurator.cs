@@ -553,7 +553,7 @@ namespace Pritatro.Common.LogUtility
                                 // When a value is not a number, it is parsed as a LoggingLevel
                                 // name, ignoring case. This lets Level="Error" set an enum
                                 // property through the Int32 case.
-                                paramValueObj = (LoggingLevel)Enum.Parse(typeof(LoggingLevel), paramValueAtt.Value, true);
+                                paramValueObj = Enum.Parse(typeof(LoggingLevel), paramValueAtt.Value, true);
                             }
                             break;
                         case TypeCode.Int64:

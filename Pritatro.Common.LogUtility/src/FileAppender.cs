@@ -431,7 +431,7 @@ namespace Pritatro.Common.LogUtility
                 using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem"))
                 using (var collection = searcher.Get())
                 {
-                    var os = collection.Cast<ManagementObject>().Select(x => x).FirstOrDefault();
+                    var os = collection.Cast<ManagementObject>().FirstOrDefault();
                     result = string.Format("{0} {1} [{2}]", os.GetPropertyValue("Caption"), os.GetPropertyValue("Version"), os.GetPropertyValue("OSLanguage"));
                 }
             }

@@ -151,7 +151,7 @@ namespace Pritatro.Common.LogUtility.PerformanceMeasurement
 
         public IPerformanceMeasurer StartSubMeasurer(string operationName)
         {
-            return StartSubMeasurer(new OperationInfo(operationName, (string)null));
+            return StartSubMeasurer(new OperationInfo(operationName, null));
         }
 
         public IAutomaticPerformanceMeasurer StartAutomaticSubMeasurer(OperationInfo operation)
@@ -161,7 +161,7 @@ namespace Pritatro.Common.LogUtility.PerformanceMeasurement
 
         public IAutomaticPerformanceMeasurer StartAutomaticSubMeasurer(string operationName)
         {
-            return StartAutomaticSubMeasurer(new OperationInfo(operationName, (string)null));
+            return StartAutomaticSubMeasurer(new OperationInfo(operationName, null));
         }
 
         /// <summary>

@@ -283,7 +283,7 @@ namespace Pritatro.Common.LogUtility.PerformanceMeasurement
         private static byte GetCpuUsedPercentage(uint cpuTime1, uint cpuTime2, long elapsedTime)
         {
             return (byte)Math.Ceiling(
-                100.0 * Math.Abs((long)(cpuTime2 - cpuTime1)) / Environment.ProcessorCount / elapsedTime);
+                100.0 * Math.Abs(cpuTime2 - cpuTime1) / Environment.ProcessorCount / elapsedTime);
         }
     }
 }
