@@ -279,9 +279,7 @@ namespace Pritatro.Common.LogUtility
             DateTime dt = DateTime.Now;
             // A date of 5 March 2024 gives the folder "2024-03-05" under the root.
             string dateText = string.Format(CultureInfo.InvariantCulture, "{0:D2}-{1:D2}-{2:D2}", dt.Year, dt.Month, dt.Day);
-            string path = Path.Combine(rootLogFolder, dateText);
-
-            return path;
+            return Path.Combine(rootLogFolder, dateText);
         }
 
 
@@ -406,16 +404,13 @@ namespace Pritatro.Common.LogUtility
             }
 
             string stampKey = GenLabelKeyId(labelName);
-            TimeSpan newTimeSpan = TimeSpan.Zero;
 
             lock (_sysStampMap)
             {
                 if (_sysStampMap.ContainsKey(stampKey))
                 {
                     // The wall-clock entry is not removed, unlike the CPU entry.
-                    newTimeSpan = DateTime.Now - _sysStampMap[stampKey];
-
-                    return newTimeSpan;
+                    return DateTime.Now - _sysStampMap[stampKey];
                 }
                 else
                 {
