@@ -18,7 +18,7 @@ namespace Pritatro.Common.LogUtility
         /// <summary>
         /// The lazily created singleton instance.
         /// </summary>
-        private static readonly Lazy<AppConfigurator> Loading = new Lazy<AppConfigurator>(() => new AppConfigurator());
+        private static readonly Lazy<AppConfigurator> LazyInstance = new Lazy<AppConfigurator>(() => new AppConfigurator());
 
         /// <summary>
         /// Only files ending in .exe.config in the watched directory raise events, so edits to any
@@ -88,7 +88,7 @@ namespace Pritatro.Common.LogUtility
         /// <value>
         /// The instance.
         /// </value>
-        public static AppConfigurator Instance => Loading.Value;
+        public static AppConfigurator Instance => LazyInstance.Value;
 
         /// <summary>
         /// Prevents a default instance of the <see cref="AppConfigurator"/> class from being

@@ -159,7 +159,7 @@ namespace Pritatro.Common.LogUtility
             var logFilePath = ComposeLogFilePath(e);
             // The FileLocker scope covers the whole sequence of folder creation, write, roll and
             // prune for this path.
-            using (var fs = new FileLocker(logFilePath))
+            using (new FileLocker(logFilePath))
             {
                 // Check the folder is existed or not, then create a new one
                 if (!Directory.Exists(Path.GetDirectoryName(logFilePath)))

@@ -241,12 +241,12 @@ namespace Pritatro.Common.LogUtility.PerformanceMeasurement
 
         public override bool Equals(object obj)
         {
-            OperationInfo otherParameter = obj as OperationInfo;
-            if (otherParameter != null)
+            OperationInfo otherInfo = obj as OperationInfo;
+            if (otherInfo != null)
             {
                 // Only the type and the stamp name count; parameters are left out, so two infos
                 // with different parameters can still be equal.
-                return OperationType.Equals(otherParameter.OperationType) && StampName.Equals(otherParameter.StampName);
+                return OperationType.Equals(otherInfo.OperationType) && StampName.Equals(otherInfo.StampName);
             }
 
             return false;
